@@ -78,7 +78,7 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     text = exc.Message;
                 }
-                _view.BeginInvoke((Action)(() => _view.Text = text.Replace("\r\n", "\n").Replace("\n", Environment.NewLine)));
+                _view.BeginInvoke((Action)(() => _view.Text = text));
             });
         }
 
