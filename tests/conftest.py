@@ -47,15 +47,13 @@ def x_windows(name):
 
 def x_info(window):
     """Map state, size and parent of an X window, or None once it is gone."""
-    shown = subprocess.run(["xwininfo", "-children", "-id", str(window)], capture_output=True, text=True)
+    shown = subprocess.run(["xwininfo", "-children", "-stats", "-id", str(window)], capture_output=True, text=True)
     if shown.returncode:
         return None
-    text = shown.stdout
-    parent = int(re.search(r"Parent window id: (0x[0-9a-f]+)", text).group(1), 16)
-    root = int(re.search(r"Root window id: (0x[0-9a-f]+)", text).group(1), 16)
-    shown = subprocess.run(["xwininfo", "-id", str(window)], capture_output=True, text=True).stdout
-    return {"state": re.search(r"Map State: (\w+)", shown).group(1),
-            "size": (int(re.search(r"Width: (\d+)", shown).group(1)), int(re.search(r"Height: (\d+)", shown).group(1))),
+    field = lambda pattern: re.search(pattern, shown.stdout).group(1)
+    parent, root = int(field(r"Parent window id: (0x[0-9a-f]+)"), 16), int(field(r"Root window id: (0x[0-9a-f]+)"), 16)
+    return {"state": field(r"Map State: (\w+)"),
+            "size": (int(field(r"Width: (\d+)")), int(field(r"Height: (\d+)"))),
             "parent": None if parent == root else parent}
 
 
@@ -121,13 +119,9 @@ class Desktop:
     def shell_window(self):
         return wait_for(lambda: x_windows("^PHASE X Desktop$"), "the PHASE X Desktop window")[0]
 
-    def start_chart_studio(self, token):
+    def show_chart_studio(self, token):
         studio = self.spawn([str(BUILD / "runtime" / "pythonw.exe"), "app/apps/phase-x-chart-studio/src/chart_studio.py", token], cwd=BUILD)
         window = wait_for(lambda: x_windows(r"^PHASE X Chart Studio \[%s\]$" % token), "the Chart Studio window")[0]
-        return studio, window
-
-    def show_chart_studio(self, token):
-        studio, window = self.start_chart_studio(token)
         self.post(dict(SHOW, pid=studio.pid, windowToken=token))
         self.wait_log("Chart Studio docked inside PHASE X. Launcher PID=%d" % studio.pid)
         return studio, window

@@ -2,7 +2,7 @@ import json
 import shutil
 import sys
 
-from conftest import BUILD, SHOW, close_window, get, listening, wait_for, x_info
+from conftest import BRIDGE_PORT, BUILD, SERVICE_PORT, SHOW, close_window, get, listening, wait_for, x_info
 
 SERVICE_URL = "http://127.0.0.1:8765/"
 STATUS_URL = "http://127.0.0.1:8766/api/status"
@@ -19,14 +19,14 @@ def test_launcher_starts_service_and_bridge_and_closing_stops_them(desktop):
     close_window(desktop.shell_window())
     desktop.wait_log("Desktop shell closed.")
     wait_for(lambda: launcher.poll() is not None, "the launcher to exit")
-    wait_for(lambda: not listening(8765) and not listening(8766), "service and bridge to stop")
+    wait_for(lambda: not listening(SERVICE_PORT) and not listening(BRIDGE_PORT), "service and bridge to stop")
 
 
 def test_running_service_and_bridge_are_reused(desktop):
     desktop.spawn([sys.executable, "app/phase_x_runtime.py", "--host", "127.0.0.1", "--port", "8765"], cwd=BUILD)
     desktop.spawn([sys.executable, "-m", "phasex_local_bridge"], cwd=BUILD / "app" / "web_bridge",
                   env=dict(desktop.env, PHASEX_BRIDGE_PORT="8766"))
-    wait_for(lambda: listening(8765) and listening(8766), "the test's own service and bridge")
+    wait_for(lambda: listening(SERVICE_PORT) and listening(BRIDGE_PORT), "the test's own service and bridge")
 
     desktop.launch()
     desktop.wait_log("Navigation requested: " + SERVICE_URL)
@@ -51,7 +51,7 @@ def test_missing_runtime_shows_dialog_and_no_shell(desktop, tmp_path):
     close_window(dialog)
     wait_for(lambda: launcher.poll() is not None, "the launcher to exit")
     assert "Opening desktop shell" not in desktop.log()
-    assert not listening(8765)
+    assert not listening(SERVICE_PORT)
 
 
 def test_chart_studio_is_docked_resized_hidden_and_stopped(desktop):
