@@ -119,8 +119,11 @@ class Desktop:
     def shell_window(self):
         return wait_for(lambda: x_windows("^PHASE X Desktop$"), "the PHASE X Desktop window")[0]
 
-    def show_chart_studio(self, token):
-        studio = self.spawn([str(BUILD / "runtime" / "pythonw.exe"), "app/apps/phase-x-chart-studio/src/chart_studio.py", token], cwd=BUILD)
+    def show_chart_studio(self, token, hand_off=False):
+        """hand_off: the posted PID is a launcher that started Chart Studio and exits once its stdin closes."""
+        command = [str(BUILD / "runtime" / "pythonw.exe"), "app/apps/phase-x-chart-studio/src/chart_studio.py", token]
+        launcher = ["sh", "-c", '"$0" "$@" & read line'] if hand_off else []
+        studio = self.spawn(launcher + command, cwd=BUILD, stdin=subprocess.PIPE if hand_off else None)
         window = wait_for(lambda: x_windows(r"^PHASE X Chart Studio \[%s\]$" % token), "the Chart Studio window")[0]
         self.post(dict(SHOW, pid=studio.pid, windowToken=token))
         self.wait_log("Chart Studio docked inside PHASE X. Launcher PID=%d" % studio.pid)

@@ -1,6 +1,7 @@
 import json
 import shutil
 import sys
+import time
 
 from conftest import BRIDGE_PORT, BUILD, SERVICE_PORT, SHOW, close_window, get, listening, wait_for, x_info
 
@@ -93,6 +94,20 @@ def test_killed_chart_studio_hides_the_host_panel(desktop):
     studio.kill()
     studio.wait()
     wait_for(lambda: x_info(host)["state"] == "IsUnMapped", "the host panel hidden", timeout=5)
+
+
+def test_chart_studio_handed_off_by_its_launcher_stays_docked_and_is_stopped(desktop):
+    desktop.launch()
+    desktop.wait_log("Navigation requested: " + SERVICE_URL)
+    launcher, window = desktop.show_chart_studio("T6", hand_off=True)
+    host = wait_for(lambda: x_info(window)["parent"], "Chart Studio docked")
+    launcher.stdin.close()
+    launcher.wait()
+    time.sleep(1.5)  # three guard ticks
+    assert x_info(host)["state"] == "IsViewable"
+
+    desktop.post(dict(SHOW, action="stop"))
+    wait_for(lambda: x_info(window) is None, "the Chart Studio window to close", timeout=10)
 
 
 def test_external_links(desktop):

@@ -313,6 +313,7 @@ namespace PhaseXDesktop
                 }
                 else
                 {
+                    _chartStudioWindowProcess = null;
                     _chartStudioProcess = Process.GetProcessById(processId);
                     _chartStudioWindow = await FindMainWindow(
                         processId,
@@ -486,7 +487,7 @@ namespace PhaseXDesktop
             }
 
             if (_chartStudioProcess == null ||
-                _chartStudioProcess.HasExited ||
+                (_chartStudioWindowProcess ?? _chartStudioProcess).HasExited ||
                 _chartStudioWindow == IntPtr.Zero ||
                 !NativeMethods.IsWindow(_chartStudioWindow))
             {
