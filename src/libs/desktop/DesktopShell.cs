@@ -133,7 +133,7 @@ namespace PhaseXDesktop
             _baseDir = baseDir;
             _runtimeProcess = runtimeProcess;
             _webBridgeProcess = webBridgeProcess;
-            Text = "PHASE X Desktop";
+            Text = Program.AppTitle;
             StartPosition = FormStartPosition.CenterScreen;
             WindowState = FormWindowState.Maximized;
             MinimumSize = new System.Drawing.Size(1280, 720);
@@ -176,7 +176,7 @@ namespace PhaseXDesktop
                 string userDataFolder = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "PHASEX",
-                    "WebView2"
+                    Program.WebViewProfile
                 );
                 Directory.CreateDirectory(userDataFolder);
 
@@ -202,7 +202,7 @@ namespace PhaseXDesktop
                     "PHASE X Desktop could not open the embedded desktop window.\n\n" +
                     "Please make sure Microsoft Edge WebView2 Runtime is installed.\n\n" +
                     ex.Message,
-                    "PHASE X Desktop",
+                    Program.AppTitle,
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error
                 );

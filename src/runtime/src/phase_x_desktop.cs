@@ -36,7 +36,7 @@ namespace PhaseXDesktop
             Application.SetCompatibleTextRenderingDefault(false);
 
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            string url = "http://127.0.0.1:" + Port + "/";
+            string url = "http://" + Host + ":" + Port + "/";
             Process runtimeProcess = null;
             Process bridgeProcess = null;
 
@@ -55,7 +55,7 @@ namespace PhaseXDesktop
                 }
             }
 
-            string bridgeStatusUrl = "http://127.0.0.1:" + WebBridgePort + "/api/status";
+            string bridgeStatusUrl = "http://" + Host + ":" + WebBridgePort + "/api/status";
             if (!ServerResponding(bridgeStatusUrl))
             {
                 string webWorkspaceUrl;
@@ -101,14 +101,14 @@ namespace PhaseXDesktop
             if (!File.Exists(python))
             {
                 MessageBox.Show("PHASE X runtime was not found:\n" + python,
-                    "PHASE X Desktop", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return null;
             }
 
             if (!File.Exists(entry))
             {
                 MessageBox.Show("PHASE X application entrypoint was not found:\n" + entry,
-                    "PHASE X Desktop", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return null;
             }
 
@@ -126,7 +126,7 @@ namespace PhaseXDesktop
             catch (Exception exc)
             {
                 MessageBox.Show("Could not start PHASE X Desktop:\n" + exc.Message,
-                    "PHASE X Desktop", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return null;
             }
         }
